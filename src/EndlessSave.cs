@@ -341,7 +341,7 @@ namespace EndlessSave
         /// </summary>
         private void OnDestroy()
         {
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(_harmony.Id);
             EndlessSave.Patches.SafeZonePatches.ResetState(true);
             EndlessSave.Patches.LeaderboardPatches.ResetState();
             EndlessSave.Patches.DiskBackupPatches.ResetAllCaches();

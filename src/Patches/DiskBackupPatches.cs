@@ -646,7 +646,7 @@ namespace EndlessSave.Patches
             if (save.type == CL_SaveManager.SaveState.SaveType.Backup)
             {
                 // Reset the safe-zone state without arming it and flag the freshly loaded session.
-                SafeZonePatches.ResetState(armOnLoad: false);
+                SafeZonePatches.ResetState(clearLoadedFlag: false);
                 SafeZonePatches.JustLoadedSession = true;
 
                 LeaderboardPatches.MarkRunUsedModdedSave();

@@ -266,20 +266,19 @@ namespace EndlessSave.Patches
         // After we restore resume progress, CL_GameManager's reset path
         // can overwrite bestTravelDistance. Keep the resume value.
         [HarmonyPatch(typeof(CL_GameManager), "ResetPlayerDistanceCheckPosition")]
-        [HarmonyPostfix]
-        private static void ResetPlayerDistanceCheckPosition_Postfix(
-            CL_GameManager __instance, float bestTravelDistance)
+        [HarmonyPrefix]
+        private static void ResetPlayerDistanceCheckPosition_Prefix(
+            CL_GameManager __instance, ref float bestTravelDistance)
         {
             if (!EndlessHelpers.IsCurrentEndlessMode()) return;
             if (__instance == null) return;
 
-            // A zero argument leaves the distance alone. Otherwise the best value never goes down:
-            // with a restored 320 and a reset to 150, the value stays 320.
+            // A zero argument is passed on unchanged. Otherwise the reset never lowers the best
+            // value: with a restored 320 and a reset to 150, the value stays 320.
             if (bestTravelDistance > 0f)
             {
-                float stableBest = Mathf.Max(
+                bestTravelDistance = Mathf.Max(
                     __instance.GetPlayerBestTravelDistance(), bestTravelDistance);
-                __instance.SetPlayerBestTravelDistance(stableBest);
             }
         }
 
