@@ -45,10 +45,10 @@ namespace EndlessSave.Tests
         }
 
         [Fact]
-        public void A_score_post_is_refused_during_a_marked_Endless_run_only()
+        public async Task A_score_post_is_refused_during_a_marked_Endless_run_only()
         {
             Saves.SaveSession(false);
-            (bool posted, Task inner) = SteamManager.SteamLeaderboardApi.PlaceScore("Endless", 99).Result;
+            (bool posted, Task inner) = await SteamManager.SteamLeaderboardApi.PlaceScore("Endless", 99);
             Assert.False(posted);
             Assert.True(inner.IsCompleted);
             Assert.Empty(Posted);
