@@ -40,7 +40,7 @@ public class OS_Filesystem
 
     public class FileInfo
     {
-        public enum fileType { text, image }
+        public enum fileType { text }
 
         public OS_FileDataAsset fileDataAsset;
         public string name, data;
@@ -57,7 +57,7 @@ public class OS_Filesystem
 
 public class OS_DiskData : ScriptableObject
 {
-    public enum DiskDataType { COMPUTER, FLOPPY }
+    public enum DiskDataType { COMPUTER }
 
     public class DiskDataSelector
     {

@@ -57,7 +57,7 @@ namespace UnityEngine
         {
             if (_parent == null) return;
             _parent._children.Remove(this);
-            _parent._children.Insert(Mathf.Max(0, System.Math.Min(index, _parent._children.Count)), this);
+            _parent._children.Insert(System.Math.Clamp(index, 0, _parent._children.Count), this);
         }
 
         public IEnumerator GetEnumerator() => _children.ToArray().GetEnumerator();
