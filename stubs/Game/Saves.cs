@@ -43,6 +43,7 @@ public class CL_SaveManager : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SaveSession(bool overrideMaxSaves)
     {
+        string key = CurrentSessionKey();
         DEN_DeathFloor floor = Resources.FindObjectsOfTypeAll<DEN_DeathFloor>().FirstOrDefault();
         var data = new SessionSave
         {
@@ -51,11 +52,11 @@ public class CL_SaveManager : MonoBehaviour
             checkpointBestTravelDistance = CL_GameManager.gMan.GetPlayerBestTravelDistance(),
             playerAscent = CL_GameManager.gMan.playerAscent,
             worldSeed = WorldLoader.instance.seed,
-            saveState = new SaveState { id = CurrentSessionKey(), type = SaveState.SaveType.Backup, amount = 1 },
+            saveState = new SaveState { id = key, type = SaveState.SaveType.Backup, amount = 1 },
             gooData = floor != null ? new DEN_DeathFloor.SaveData { active = floor.active } : null,
         };
         data.saveState.Save();
-        SaveSessionToFile(data, CurrentSessionKey());
+        SaveSessionToFile(data, key);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
