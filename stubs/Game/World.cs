@@ -49,7 +49,10 @@ public class WorldLoader : MonoBehaviour
         if (instance == null || instance.currentBranch == null || ENT_Player.playerObject == null) return null;
         float y = ENT_Player.playerObject.transform.position.y;
         return instance.currentBranch.levels.Find(l =>
-            y >= l.GetLevel().transform.position.y && y < l.GetLevel().transform.position.y + l.GetLevel().height);
+        {
+            float bottom = l.GetLevel().transform.position.y;
+            return y >= bottom && y < bottom + l.GetLevel().height;
+        });
     }
 
     public LevelInfo GetCurrentLevel() => currentBranch?.currentLevel;
