@@ -77,12 +77,13 @@ public class M_Gamemode : ScriptableObject
     public bool IsHardMode() => hardMode;
 
     /// <summary>
-    /// Starts a new run of this mode: no saves, no session file, no statistics.
+    /// Starts a new run of this mode: no saves, no session file, no statistics, no best distance.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void StartFreshGamemode()
     {
         CL_GameManager.gMan.SetGamemode(this);
+        CL_GameManager.gMan.SetPlayerBestTravelDistance(0f);
         CL_SaveManager.isSessionSave = CL_SaveManager.isSavedRun = false;
         CL_SaveManager.saveStates.Clear();
         CL_SaveManager.DeleteSessionSave(gamemodeName, hardMode);

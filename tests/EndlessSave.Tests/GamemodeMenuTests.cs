@@ -37,6 +37,7 @@ namespace EndlessSave.Tests
         [Fact]
         public void The_Endless_panel_offers_Continue_with_the_saved_area_and_New_Run_before_Play()
         {
+            GMan.SetPlayerBestTravelDistance(110f);
             Walk(60f);
             Saves.SaveSession(false);
             UI_GamemodeScreen_Panel panel = Panel(Endless);
@@ -59,6 +60,7 @@ namespace EndlessSave.Tests
             newRun.GetComponent<Button>().onClick.Invoke();
             Assert.False(File.Exists(SessionFile));
             Assert.False(CL_SaveManager.isSessionSave);
+            Assert.Equal(60f, GMan.GetPlayerBestTravelDistance());
         }
 
         [Fact]

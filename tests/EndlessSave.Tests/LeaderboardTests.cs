@@ -21,10 +21,9 @@ namespace EndlessSave.Tests
         [Fact]
         public void A_saved_Endless_run_posts_no_score_and_a_clean_one_does()
         {
-            GMan.SetPlayerBestTravelDistance(120f);
             Assert.Empty(PostedAfter(Endless, () => Saves.SaveSession(false)));
             Assert.True(Endless.allowLeaderboardScoring);
-            Assert.Equal(new[] { ("Endless", 120) }, PostedAfter(Endless, () => { }));
+            Assert.Equal(new[] { ("Endless", 120) }, PostedAfter(Endless, () => GMan.SetPlayerBestTravelDistance(120f)));
         }
 
         [Fact]
