@@ -8,14 +8,11 @@
  * labels and a per-mode session file key.
  */
 using System.Text.RegularExpressions;
-using System.Xml.Serialization;
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
-using UnityEngine.UI;
-using TMPro;
 
 namespace EndlessSave
 {

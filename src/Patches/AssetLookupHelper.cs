@@ -8,14 +8,8 @@
  */
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Xml.Serialization;
-using BepInEx;
 using HarmonyLib;
 using UnityEngine;
-using TMPro;
-using System.Reflection;
 
 namespace EndlessSave.Patches
 {

@@ -9,7 +9,6 @@
  * ResetRunCaches clears.
  */
 using HarmonyLib;
-using System;
 using System.Collections.Generic;
 using UnityEngine;
 

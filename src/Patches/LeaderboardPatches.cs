@@ -10,7 +10,6 @@ using System;
 using HarmonyLib;
 using System.Reflection;
 using System.Threading.Tasks;
-using UnityEngine;
 
 namespace EndlessSave.Patches
 {

@@ -7,7 +7,6 @@
  * Run resets clear the tracked level.
  */
 using HarmonyLib;
-using UnityEngine;
 
 namespace EndlessSave.Patches
 {

@@ -11,7 +11,6 @@ using System.Collections.Generic;
 using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
-using EndlessSave;
 
 namespace EndlessSave.Patches
 {

@@ -1,6 +1,5 @@
-// Stand-in for the engine's UI pieces (UnityEngine.UI, UnityEngine.Events, TextMeshPro) and the
-// scene manager namespace: buttons with click events that run their listeners, layout groups and
-// text labels. Nothing is drawn.
+// Stand-in for the engine's UI pieces (UnityEngine.UI, UnityEngine.Events, TextMeshPro): buttons
+// with click events that run their listeners, layout groups and text labels. Nothing is drawn.
 using System.Collections.Generic;
 using UnityEngine.Events;
 
@@ -31,11 +30,6 @@ namespace UnityEngine.UI
     }
 
     public class LayoutGroup : MonoBehaviour { }
-}
-
-namespace UnityEngine.SceneManagement
-{
-    public static class SceneManager { }
 }
 
 namespace TMPro
