@@ -222,11 +222,11 @@ namespace EndlessSave.Patches
         {
             // The search covers the whole level, including inactive readers, because locked
             // readers are often deactivated.
-            OS_FloppyReader[] AllReaders = levelRoot.GetComponentsInChildren<OS_FloppyReader>(true);
+            OS_FloppyReader[] allReaders = levelRoot.GetComponentsInChildren<OS_FloppyReader>(true);
             OS_FloppyReader best = null;
             float bestDist = float.MaxValue;
 
-            foreach (OS_FloppyReader reader in AllReaders)
+            foreach (OS_FloppyReader reader in allReaders)
             {
                 if (reader == null) continue;
 
